@@ -1,0 +1,24 @@
+using Logger;
+using System;
+using System.Text;
+
+namespace CRLData
+{
+    public class Exceptions
+    {
+        public void WriteException(string message, string time)
+        {
+
+            string log_path = @AppDomain.CurrentDomain.BaseDirectory + "\\logs\\Exceptions.txt";
+
+            System.IO.FileStream fs = new System.IO.FileStream(log_path, System.IO.FileMode.Append, System.IO.FileAccess.Write);
+            // This array is replaced on the next line, so its size has no effect; the written
+            // length comes from the ASCII encoding.
+            byte[] data = new byte[message.Length + " ".Length + time.Length + Environment.NewLine.Length * 2];
+            // ASCII turns any non-ASCII character in the message or time into '?'.
+            data = System.Text.Encoding.ASCII.GetBytes(Environment.NewLine + time + " " + message + Environment.NewLine);
+            fs.Write(data, 0, data.Length);
+            fs.Close();
+        }
+    }
+}
