@@ -7,7 +7,6 @@ using System.Security.Cryptography;
 using System.Data.SqlClient;
 using System.Security.Cryptography.X509Certificates;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography.SafeHandles;
 
 namespace CRLData
 {
