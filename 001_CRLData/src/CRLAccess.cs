@@ -236,11 +236,10 @@ namespace CRLData
                 {
                     string s = e.Message;
                     logger.Error(String.Format("Can't download {0} from {1}, error: {2}", filename, source, e));
+                    return false;
                 }
 
 
-                // True only means no exception escaped the delete step; it does not mean the file
-                // was downloaded.
                 return true;
             }
 

@@ -77,12 +77,14 @@ namespace CRLMonitor
                     string mailIsActive = ConfigurationManager.AppSettings["SendMail"];
 
                     // 1000 is the value CheckDate returns when no warning is due; any other value,
-                    // including negatives for an overdue list, triggers both mails. When SendMail
-                    // is not exactly "true" no mail is sent and checkDateIsOK stays true even for
-                    // overdue lists.
-                    if (expiredDays != 1000 && mailIsActive=="true")
+                    // including negatives for an overdue list, clears checkDateIsOK and, when
+                    // SendMail is exactly "true", triggers both mails.
+                    if (expiredDays != 1000)
                     {
                         checkDateIsOK = false;
+                    }
+                    if (expiredDays != 1000 && mailIsActive=="true")
+                    {
 
                         // Send mail to CRL Manager
                         MailSender mailSender = new MailSender();
