@@ -6,8 +6,6 @@ set -e
 cd "$(dirname "$0")/.."
 dotnet build -v q 002_CRLMonitor/CRLMonitor.csproj
 make -s -C stubs/crypt32
-bin=002_CRLMonitor/bin/Debug/net48
-cp stubs/crypt32/libcrypt32.so $bin/
 site=$(mktemp -d)
 bash stubs/makecrls.sh "$site" soon.crl:$(date -u -d '+5 days' +%Y%m%d%H%M%SZ) \
     later.crl:$(date -u -d '+15 days' +%Y%m%d%H%M%SZ) expired.crl:$(date -u -d '-3 days' +%Y%m%d%H%M%SZ)
@@ -16,6 +14,6 @@ bash stubs/makecrls.sh "$site" soon.crl:$(date -u -d '+5 days' +%Y%m%d%H%M%SZ) \
 trap 'kill $web $smtp' EXIT
 sleep 1
 mkdir -p /tmp/crlpublish
-MONO_IOMAP=all mono $bin/CRLMonitor.exe
+LD_LIBRARY_PATH=$PWD/stubs/crypt32 MONO_IOMAP=all mono 002_CRLMonitor/bin/Debug/net48/CRLMonitor.exe
 echo "--- The SMTP stand-in received:"
 cat "$site/mail.txt"
