@@ -7,7 +7,7 @@ mkdir -p "$dir/ca"
 cd "$dir"
 printf '[ca]\ndefault_ca=ca\n[ca]\ndatabase=ca/index.txt\ndefault_md=sha256\n' > ca/ca.cnf
 : > ca/index.txt
-[ -f ca/ca.key ] || openssl req -x509 -newkey rsa:2048 -nodes -keyout ca/ca.key -out ca/ca.pem \
+openssl req -x509 -newkey rsa:2048 -nodes -keyout ca/ca.key -out ca/ca.pem \
     -subj "/CN=CRL Monitor Test CA" -days 3650 2>/dev/null
 for crl in "$@"; do
     name=${crl%%:*}; next=${crl#*:}
