@@ -38,7 +38,7 @@ namespace CRLMonitor.Tests
         }
 
         [Fact]
-        public void GetBytesFromFileLogsAMissingFile()
+        public void GetBytesFromFileAndGetNextUpdateLogAMissingFile()
         {
             string logs = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs");
             Directory.CreateDirectory(logs);
@@ -50,6 +50,10 @@ namespace CRLMonitor.Tests
             string[] lines = File.ReadAllLines(log);
             Assert.True(lines.Length > before);
             Assert.Contains("missing.crl: ", lines[lines.Length - 1]);
+
+            // The failed query leaves no CRL to read: the fallback, default(DateTime), is returned.
+            Assert.Equal(new DateTime(), access.GetNextUpdate(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "missing.crl")));
+            Assert.True(File.ReadAllLines(log).Length > lines.Length);
         }
     }
 }

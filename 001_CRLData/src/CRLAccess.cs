@@ -337,9 +337,10 @@ namespace CRLData
             long ldwLowData = 0;
             IntPtr ptr = IntPtr.Zero;
             // This expects a binary (DER) CRL file; its return value is not checked, so ptr stays
-            // zero if the query fails.
+            // zero if the query fails, and reading it below throws into the catch.
+            IntPtr path = Marshal.StringToHGlobalUni(filePath);
             CryptQueryObject(CERT_QUERY_OBJECT_FILE,
-             Marshal.StringToHGlobalUni(filePath),
+             path,
              CERT_QUERY_CONTENT_FLAG_CRL,
              CERT_QUERY_FORMAT_FLAG_BINARY,
              0,
@@ -349,13 +350,14 @@ namespace CRLData
              IntPtr.Zero,
              IntPtr.Zero,
               ref ptr);
-            // The native CRL_CONTEXT is copied into a managed struct, and pCrlInfo then points at
-            // the native CRL_INFO.
-            CRLAccess.CRL_CONTEXT v_CRL_CONTEXT = (CRLAccess.CRL_CONTEXT)Marshal.PtrToStructure(ptr, typeof(CRLAccess.CRL_CONTEXT));
-            CRLAccess.CRL_INFO v_CRL_INFO = (CRLAccess.CRL_INFO)Marshal.PtrToStructure(v_CRL_CONTEXT.pCrlInfo, typeof(CRLAccess.CRL_INFO));
+            Marshal.FreeHGlobal(path);
 
             try
             {
+                // The native CRL_CONTEXT is copied into a managed struct, and pCrlInfo then points at
+                // the native CRL_INFO.
+                CRLAccess.CRL_CONTEXT v_CRL_CONTEXT = (CRLAccess.CRL_CONTEXT)Marshal.PtrToStructure(ptr, typeof(CRLAccess.CRL_CONTEXT));
+                CRLAccess.CRL_INFO v_CRL_INFO = (CRLAccess.CRL_INFO)Marshal.PtrToStructure(v_CRL_CONTEXT.pCrlInfo, typeof(CRLAccess.CRL_INFO));
                 System.Runtime.InteropServices.FILETIME file_time = v_CRL_INFO.NextUpdate;
                 // FILETIME is two 32-bit halves in 100 ns ticks since 1601 UTC. The low half is
                 // cast to UInt32 so it is added as unsigned, e.g. high 1 and low 0xFFFFFFFF give
@@ -366,7 +368,7 @@ namespace CRLData
                 longdata += (UInt32)ldwLowData;
                 // FromFileTime converts to local time.
                 next_update = DateTime.FromFileTime(longdata);
-                Marshal.AllocCoTaskMem(Marshal.SizeOf(v_CRL_CONTEXT));
+                CertFreeCRLContext(ptr);
                 return next_update;
             }
 

@@ -1,8 +1,9 @@
 /*
  * Stand-in for Windows' crypt32.dll, for running CRLMonitor under Mono on Linux.
- * Only CryptQueryObject, as CRLAccess.GetNextUpdate calls it: a binary (DER) CRL file is read
- * with OpenSSL's libcrypto into a CRL_CONTEXT and CRL_INFO laid out as the structs in
- * CRLAccess.cs, with ThisUpdate and NextUpdate as FILETIME. Build: make -C stubs/crypt32
+ * Only CryptQueryObject and CertFreeCRLContext, as CRLAccess.GetNextUpdate calls them: a binary
+ * (DER) CRL file is read with OpenSSL's libcrypto into a CRL_CONTEXT and CRL_INFO laid out as the
+ * structs in CRLAccess.cs, with ThisUpdate and NextUpdate as FILETIME, and freed again.
+ * Build: make -C stubs/crypt32
  */
 #include <stdint.h>
 #include <stdio.h>
@@ -97,5 +98,14 @@ int CryptQueryObject(uint32_t dwObjectType, const void *pvObject, uint32_t dwExp
     ctx->pCrlInfo->NextUpdate = to_filetime(X509_CRL_get0_nextUpdate(crl));
     X509_CRL_free(crl);
     *ppvContext = ctx;
+    return 1;
+}
+
+int CertFreeCRLContext(CRL_CONTEXT *ctx)
+{
+    if (ctx != NULL) {
+        free(ctx->pCrlInfo);
+        free(ctx);
+    }
     return 1;
 }
