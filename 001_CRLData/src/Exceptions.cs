@@ -13,10 +13,10 @@ namespace CRLData
 
             System.IO.FileStream fs = new System.IO.FileStream(log_path, System.IO.FileMode.Append, System.IO.FileAccess.Write);
             // This array is replaced on the next line, so its size has no effect; the written
-            // length comes from the ASCII encoding.
+            // length comes from the UTF-8 encoding.
             byte[] data = new byte[message.Length + " ".Length + time.Length + Environment.NewLine.Length * 2];
-            // ASCII turns any non-ASCII character in the message or time into '?'.
-            data = System.Text.Encoding.ASCII.GetBytes(Environment.NewLine + time + " " + message + Environment.NewLine);
+            // UTF-8 keeps every character of the message and time.
+            data = System.Text.Encoding.UTF8.GetBytes(Environment.NewLine + time + " " + message + Environment.NewLine);
             fs.Write(data, 0, data.Length);
             fs.Close();
         }
