@@ -389,12 +389,13 @@ namespace CRLData
         public int CheckDate(DateTime curDate, DateTime updateDate)
         {
             int warning_date = Int32.Parse(System.Configuration.ConfigurationManager.AppSettings["WarningTime"]);
+            // Calendar months from the current date to the next update, counting the years too.
+            int months = (updateDate.Year - curDate.Year) * 12 + updateDate.Month - curDate.Month;
             //First check if the current time is in the same month as the next Date
-            if (curDate.Month == updateDate.Month)
+            if (months == 0)
             {
                 // In the same month the plain day difference is used, e.g. the 5th to the 12th
-                // gives 7. The year is not compared, so a date twelve months apart takes this path
-                // too.
+                // gives 7.
                 if (updateDate.Day - curDate.Day <= warning_date)
                     return (updateDate.Day - curDate.Day);
                 else
@@ -404,7 +405,7 @@ namespace CRLData
             {
                 // Only a gap of exactly one calendar month is measured in real days; the fraction
                 // is dropped, e.g. 9.8 days gives 9.
-                if (updateDate.Month - curDate.Month == 1)
+                if (months == 1)
                 {
                     TimeSpan date1 = updateDate - curDate;
                     if (date1.TotalDays <= warning_date)
@@ -412,7 +413,7 @@ namespace CRLData
                     else
                         return 1000;
                 }
-                else if (updateDate.Month - curDate.Month < 0)
+                else if (months < 0)
                     return (Int32)(updateDate.Subtract(curDate)).TotalDays;
                 else
                     return 1000;
