@@ -4,7 +4,7 @@
 # CA's site, and Debian's aiosmtpd as the SMTP server, which prints each mail it receives.
 set -e
 cd "$(dirname "$0")/.."
-dotnet build -v q 002_CRLMonitor/CRLMonitor.csproj
+dotnet build -v q CRLMonitor/CRLMonitor.csproj
 make -s -C stubs/crypt32
 site=$(mktemp -d)
 bash stubs/makecrls.sh "$site" soon.crl:$(date -u -d '+5 days' +%Y%m%d%H%M%SZ) \
@@ -14,6 +14,6 @@ bash stubs/makecrls.sh "$site" soon.crl:$(date -u -d '+5 days' +%Y%m%d%H%M%SZ) \
 trap 'kill $web $smtp' EXIT
 sleep 1
 mkdir -p /tmp/crlpublish
-LD_LIBRARY_PATH=$PWD/stubs/crypt32 MONO_IOMAP=all mono 002_CRLMonitor/bin/Debug/net48/CRLMonitor.exe
+LD_LIBRARY_PATH=$PWD/stubs/crypt32 MONO_IOMAP=all mono CRLMonitor/bin/Debug/net48/CRLMonitor.exe
 echo "--- The SMTP stand-in received:"
 cat "$site/mail.txt"
