@@ -9,14 +9,11 @@ namespace CRLData
         public void WriteException(string message, string time)
         {
 
-            string log_path = @AppDomain.CurrentDomain.BaseDirectory + "\\logs\\Exceptions.txt";
+            string log_path = AppDomain.CurrentDomain.BaseDirectory + "\\logs\\Exceptions.txt";
 
             System.IO.FileStream fs = new System.IO.FileStream(log_path, System.IO.FileMode.Append, System.IO.FileAccess.Write);
-            // This array is replaced on the next line, so its size has no effect; the written
-            // length comes from the UTF-8 encoding.
-            byte[] data = new byte[message.Length + " ".Length + time.Length + Environment.NewLine.Length * 2];
             // UTF-8 keeps every character of the message and time.
-            data = System.Text.Encoding.UTF8.GetBytes(Environment.NewLine + time + " " + message + Environment.NewLine);
+            byte[] data = System.Text.Encoding.UTF8.GetBytes(Environment.NewLine + time + " " + message + Environment.NewLine);
             fs.Write(data, 0, data.Length);
             fs.Close();
         }

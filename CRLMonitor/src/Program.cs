@@ -134,7 +134,6 @@ namespace CRLMonitor
                        
                         // Reuses the variable for the admin template, which also fills
                         // #MinistryName#.
-                        mailBody = null;
                         mailBody = ConfigurationManager.AppSettings["MailBodyAdmin"].Replace("#filename#", fileName)
                                                       .Replace("#WarningTime#", expiredDays.ToString())
                                                       .Replace("#MinistryName#", ConfigurationManager.AppSettings["MinistryName"])
