@@ -15,7 +15,7 @@ namespace CRLData
         #region Structures part
         public struct CERT_NAME_BLOB
         {
-            public UInt32 cdData;
+            public UInt32 cbData;
             public IntPtr pbData;
         }
 
@@ -49,13 +49,13 @@ namespace CRLData
 
         public struct CRYPT_INTEGER_BLOB
         {
-            public UInt32 cdData;
+            public UInt32 cbData;
             public IntPtr pbData;
         }
 
         public struct CRYPT_OBJID_BLOB
         {
-            public UInt32 cdData;
+            public UInt32 cbData;
             public IntPtr pbData;
         }
 
