@@ -234,7 +234,6 @@ namespace CRLData
 
                 catch (System.Exception e)
                 {
-                    string s = e.Message;
                     logger.Error(String.Format("Can't download {0} from {1}, error: {2}", filename, source, e));
                     return false;
                 }
