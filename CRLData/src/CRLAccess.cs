@@ -219,13 +219,13 @@ namespace CRLData
 
                     HttpWebResponse myResponse = (HttpWebResponse)wr.GetResponse();
                     Stream ReceiveStream = myResponse.GetResponseStream();
-                    FileStream w1 = new FileStream(destination + filename, FileMode.CreateNew);
+                    FileStream fileStream = new FileStream(destination + filename, FileMode.CreateNew);
                     // 10000 is only the starting buffer size; ReadFully doubles it until the whole
                     // stream is read.
                     byte[] read = ReadFully(ReceiveStream, 10000);
-                    w1.Write(read, 0, read.Length);
-                    w1.Flush();
-                    w1.Close();
+                    fileStream.Write(read, 0, read.Length);
+                    fileStream.Flush();
+                    fileStream.Close();
 
                     myResponse.Close();
                     ReceiveStream.Close();
